@@ -118,7 +118,7 @@ namespace EvacPlan
         {
             return new StringFormat
             {
-                Alignment = Align == TextAlign.По_левому_краю ? StringAlignment.Near
+                Alignment = Align == TextAlign.Влево ? StringAlignment.Near
                           : Align == TextAlign.Вправо ? StringAlignment.Far : StringAlignment.Center,
                 LineAlignment = StringAlignment.Near
             };
@@ -127,7 +127,7 @@ namespace EvacPlan
         RectangleF LocalRect()
         {
             SizeF s = Fonts.Measure(Text, FontName, Height, Bold);
-            float x = Align == TextAlign.По_левому_краю ? 0
+            float x = Align == TextAlign.Влево ? 0
                     : Align == TextAlign.Вправо ? -s.Width : -s.Width / 2;
             return new RectangleF(x, 0, s.Width, s.Height);
         }
@@ -174,7 +174,7 @@ namespace EvacPlan
             for (int i = 0; i < lines.Length; i++)
             {
                 float lw = Fonts.Measure(lines[i], FontName, Height, Bold).Width;
-                float x0 = Align == TextAlign.По_левому_краю ? X
+                float x0 = Align == TextAlign.Влево ? X
                          : Align == TextAlign.Вправо ? X - lw : X - lw / 2;
                 w.Text(new PointF(x0, Y + lh * (i + 1) - Height * 0.25f), Height * 0.7f, lines[i],
                     Layer, Rotation, Color);
