@@ -1,4 +1,6 @@
+using System;
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 using EvacPlan;
 using Xunit;
@@ -8,7 +10,16 @@ using Xunit;
 /// <summary>Полотно с доступом к его обработчикам мыши, клавиш и отрисовки; точки — в мм листа.</summary>
 class TestCanvas : PlanCanvas
 {
-    public TestCanvas(PlanDocument d) { Width = 1200; Height = 900; SetDocument(d); }
+    public string LastHint;
+
+    /// <summary>Масштаб 4 пикселя на мм от левого верхнего угла листа: целые мм попадают в пиксели точно.</summary>
+    public TestCanvas(PlanDocument d)
+    {
+        Width = 1700; Height = 1200; SetDocument(d);
+        Zoom = 4f; Pan = PointF.Empty;
+        Hint += h => LastHint = h;
+    }
+    public TestCanvas() : this(new PlanDocument()) { }
 
     MouseEventArgs At(float x, float y, MouseButtons b)
     {
@@ -34,5 +45,23 @@ class TestCanvas : PlanCanvas
         Bitmap bmp = new Bitmap(Width, Height);
         using (Graphics g = Graphics.FromImage(bmp)) OnPaint(new PaintEventArgs(g, ClientRectangle));
         return bmp;
+    }
+}
+
+static class Dialog
+{
+    /// <summary>Ответить на следующий модальный диалог: вписать текст в его поле и нажать OK.</summary>
+    public static void Answer(string text)
+    {
+        EventHandler h = null;
+        h = (s, e) =>
+        {
+            Form f = Application.OpenForms.Cast<Form>().LastOrDefault(x => x.Modal);
+            if (f == null) return;
+            Application.Idle -= h;
+            foreach (TextBox t in f.Controls.OfType<TextBox>()) t.Text = text;
+            f.DialogResult = DialogResult.OK;
+        };
+        Application.Idle += h;
     }
 }
