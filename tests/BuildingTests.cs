@@ -134,7 +134,11 @@ public class BuildingTests
     {
         var c = new TestCanvas();
         using (var bmp = new Bitmap(40, 20))
-        using (var ms = new MemoryStream()) { bmp.Save(ms, ImageFormat.Png); c.PendingImage = ms.ToArray(); }
+        using (var ms = new MemoryStream())
+        {
+            using (Graphics g = Graphics.FromImage(bmp)) g.Clear(Color.Black);   // тёмный скан
+            bmp.Save(ms, ImageFormat.Png); c.PendingImage = ms.ToArray();
+        }
         c.PendingImageSize = new Size(40, 20);
         c.SetTool(ToolKind.Image);
         c.ClickAt(10, 10); c.ClickAt(110, 30);
@@ -143,6 +147,12 @@ public class BuildingTests
         Assert.Equal(ToolKind.Select, c.Tool);
         Assert.Same(im, Assert.Single(c.Selection));
         Assert.NotNull(im.Img);
+        using (Bitmap shot = c.PaintToBitmap())
+        {
+            PointF a = c.W2S(new PointF(10, 10)), b = c.W2S(new PointF(110, 60));
+            Assert.True(shot.GetPixel((int)(a.X + b.X) / 2, (int)(a.Y + b.Y) / 2).GetBrightness() < 0.6f);   // рисунок — в своей рамке
+            Assert.True(shot.GetPixel(20, 20).GetBrightness() > 0.9f);            // а не без учёта масштаба и сдвига
+        }
         im.Locked = true;
         c.Selection.Clear();
         c.ClickAt(50, 30);

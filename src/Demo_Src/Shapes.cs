@@ -505,8 +505,11 @@ namespace EvacPlan
             using (var ia = new System.Drawing.Imaging.ImageAttributes())
             {
                 ia.SetColorMatrix(cm);
-                var dst = new[] { new PointF(X, Y), new PointF(X + W, Y), new PointF(X, Y + H) };
-                g.DrawImage(im, dst, new RectangleF(0, 0, im.Width, im.Height), GraphicsUnit.Pixel, ia);
+                var st = g.Save();   // libgdiplus не учитывает преобразование для DrawImage по трём точкам
+                g.TranslateTransform(X, Y);
+                g.ScaleTransform(W / im.Width, H / im.Height);
+                g.DrawImage(im, new Rectangle(0, 0, im.Width, im.Height), 0, 0, im.Width, im.Height, GraphicsUnit.Pixel, ia);
+                g.Restore(st);
             }
         }
         public override RectangleF GetBounds() { return R; }
