@@ -26,6 +26,7 @@ namespace EvacPlan
         public Size PendingImageSize;
         public ContextMenuStrip SelectionMenu;
         private float placeAngle = 0;
+        private bool spaceDown;        // пробел зажат — левая кнопка панорамирует
         private readonly List<PointF> pts = new List<PointF>();
         private ToolKind tool = ToolKind.Select;
         private PointF cur;
@@ -166,6 +167,7 @@ namespace EvacPlan
             b.Inflate(5, 5);
             Zoom = Math.Max(0.1f, Math.Min((Width - 40) / b.Width, (Height - 40) / b.Height));
             Pan = new PointF(Width / 2f - (b.X + b.Width / 2f) * Zoom, Height / 2f - (b.Y + b.Height / 2f) * Zoom);
+            autoFit = false;
             Invalidate();
             RaiseView();
         }
@@ -468,7 +470,7 @@ namespace EvacPlan
         {
             PointF proj; float ang, thick; bool side;
             bool onWall = FindWall(p, out proj, out ang, out thick, out side);
-            if (!onWall) { proj = Snap(p, null, null); ang = placeAngle; }
+            if (!onWall) { proj = Snap(p, null, null); ang = 0; }
             if (tool == ToolKind.Door)
                 return new DoorShape
                 {
@@ -811,7 +813,7 @@ namespace EvacPlan
             if (Doc == null) return;
             PointF raw = S2W(e.Location);
 
-            if (e.Button == MouseButtons.Middle || (e.Button == MouseButtons.Left && ModifierKeys == Keys.Space))
+            if (e.Button == MouseButtons.Middle || (e.Button == MouseButtons.Left && spaceDown))
             {
                 drag = DragMode.Pan; lastPanS = e.Location; Cursor = Cursors.SizeAll; return;
             }
@@ -1113,6 +1115,7 @@ namespace EvacPlan
                     if (tool == ToolKind.Select) RotateSelection(90f);
                     else { placeAngle = (placeAngle + 90f) % 360f; Invalidate(); }
                     e.Handled = true; break;
+                case Keys.Space: spaceDown = true; e.Handled = true; break;
                 case Keys.F3: OSnap = !OSnap; Toggled(); break;
                 case Keys.F7: ShowGrid = !ShowGrid; Toggled(); break;
                 case Keys.F8: Ortho = !Ortho; Toggled(); break;
@@ -1131,6 +1134,8 @@ namespace EvacPlan
                     break;
             }
         }
+
+        protected override void OnKeyUp(KeyEventArgs e) { base.OnKeyUp(e); if (e.KeyCode == Keys.Space) spaceDown = false; }
 
         private void ApplyTypedLength()
         {
@@ -1385,15 +1390,19 @@ namespace EvacPlan
                 for (int i = 0; i < lines.Count; i++)
                     g.DrawString(lines[i], f, i == lines.Count - 1 && inputBuf.Length > 0 ? Brushes.DarkBlue : Brushes.Black,
                         box.X + 5, box.Y + 3 + i * (f.Height + 1));
+                f.Dispose();
             }
             if (measureText != null)
             {
-                Font f = new Font(SystemFonts.MessageBoxFont.FontFamily, 10, FontStyle.Bold);
+                Font sys = SystemFonts.MessageBoxFont;
+                Font f = new Font(sys.FontFamily, 10, FontStyle.Bold);
+                sys.Dispose();
                 SizeF sz = g.MeasureString(measureText, f);
                 RectangleF box = new RectangleF(10, Height - sz.Height - 14, sz.Width + 12, sz.Height + 6);
                 using (SolidBrush bb = new SolidBrush(Color.FromArgb(235, 255, 250, 210))) g.FillRectangle(bb, box);
                 g.DrawRectangle(Pens.DarkGoldenrod, box.X, box.Y, box.Width, box.Height);
                 g.DrawString(measureText, f, Brushes.Black, box.X + 6, box.Y + 3);
+                f.Dispose();
             }
         }
 

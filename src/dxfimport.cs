@@ -83,7 +83,7 @@ namespace EvacPlan
 
             // Раскрытие в примитивы (INSERT раскрывается при любой вложенности, до 8 уровней)
             var prims = new List<Prim>();
-            Flatten(ents, blocks, new System.Drawing.Drawing2D.Matrix(), prims, 0);
+            using (var root = new System.Drawing.Drawing2D.Matrix()) Flatten(ents, blocks, root, prims, 0);
             if (prims.Count == 0) throw new Exception("В файле не найдено поддерживаемых объектов (LINE, POLYLINE, CIRCLE, ARC, TEXT).");
 
             // габариты всех точек (с учётом дуги через сэмплирование — грубо берём точки)
@@ -219,6 +219,7 @@ namespace EvacPlan
                                 nm.Rotate(V(50));
                                 nm.Scale(sx == 0 ? 1 : sx, sy == 0 ? 1 : sy);
                                 Flatten(blk, blocks, nm, outp, depth + 1);
+                                nm.Dispose();
                             }
                             break;
                         }

@@ -75,7 +75,9 @@ public class BuildingTests
         var w = Assert.IsType<WindowShape>(c.Doc.Shapes.Last());
         Assert.Equal(50f, w.X);
         Assert.Equal(180f, w.Angle);
-        c.Undo();
+        c.ClickAt(200, 100);                                   // вдали от стен — один поворот R
+        Assert.Equal(90f, Assert.IsType<WindowShape>(c.Doc.Shapes.Last()).Angle);
+        c.Undo(); c.Undo();
         Assert.IsType<DoorShape>(c.Doc.Shapes.Last());
     }
 

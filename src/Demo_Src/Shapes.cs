@@ -176,7 +176,7 @@ namespace EvacPlan
                 float lw = Fonts.Measure(lines[i], FontName, Height, Bold).Width;
                 float x0 = Align == TextAlign.Влево ? X
                          : Align == TextAlign.Вправо ? X - lw : X - lw / 2;
-                w.Text(new PointF(x0, Y + lh * (i + 1) - Height * 0.25f), Height * 0.7f, lines[i],
+                w.Text(Geo.Rot(new PointF(x0, Y + lh * (i + 1) - Height * 0.25f), new PointF(X, Y), Rotation), Height * 0.7f, lines[i],
                     Layer, Rotation, Color);
             }
         }
@@ -339,14 +339,18 @@ namespace EvacPlan
             float sy = Flip ? -1 : 1, sx = Mirror ? -1 : 1;
             Func<float, float, PointF> T = (lx, ly) =>
                 Geo.Rot(new PointF(X + lx * sx, Y + ly * sy), C, Angle);
-            w.Line(T(-Width / 2, -hw), T(-Width / 2, -hw - Width), Layer, Color);
-            var arc = new List<PointF>();
-            for (int i = 0; i <= 12; i++)
+            float l = Double ? Width / 2 : Width;   // двупольная — две створки по половине ширины
+            foreach (float s in Double ? new[] { -1f, 1f } : new[] { -1f })
             {
-                double a = Math.PI * 1.5 + i * Math.PI / 2 / 12;
-                arc.Add(T(-Width / 2 + (float)Math.Cos(a) * Width, -hw + (float)Math.Sin(a) * Width));
+                w.Line(T(s * Width / 2, -hw), T(s * Width / 2, -hw - l), Layer, Color);
+                var arc = new List<PointF>();
+                for (int i = 0; i <= 12; i++)
+                {
+                    double a = Math.PI * 1.5 + i * Math.PI / 2 / 12;
+                    arc.Add(T(s * (Width / 2 - (float)Math.Cos(a) * l), -hw + (float)Math.Sin(a) * l));
+                }
+                w.Poly(arc, false, Layer, 0, Color);
             }
-            w.Poly(arc, false, Layer, 0, Color);
         }
     }
 

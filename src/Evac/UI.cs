@@ -51,8 +51,8 @@ namespace EvacPlan
             DoubleBuffered = true;
             Controls.Add(body);
             Controls.Add(tabBar);
-            body.Paint += (s, e) => e.Graphics.DrawLine(new Pen(Theme.Border), 0, body.Height - 1,
-                                                        body.Width, body.Height - 1);
+            body.Paint += (s, e) => { using (var p = new Pen(Theme.Border)) e.Graphics.DrawLine(p, 0, body.Height - 1,
+                                                        body.Width, body.Height - 1); };
         }
         public Label AddFileButton(string text, ContextMenuStrip menu)
         {
