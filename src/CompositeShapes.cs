@@ -11,7 +11,7 @@ namespace EvacPlan
     /// <summary>Линейный размер с текстом, авторазмещение вдоль отрезка</summary>
     public class DimensionShape : Shape
     {
-        public DimensionShape() { Layer = "Размеры"; Offset = 5f; TextHeight = 2.5f; LineWidth = 0.18f; }
+        public DimensionShape() { Layer = LayerNames.Dims; Offset = 5f; TextHeight = 2.5f; LineWidth = 0.18f; }
         public DimensionShape(PointF a, PointF b) : this() { X1 = a.X; Y1 = a.Y; X2 = b.X; Y2 = b.Y; }
         [Category("Геометрия")] public float X1 { get; set; }
         [Category("Геометрия")] public float Y1 { get; set; }
@@ -108,7 +108,7 @@ namespace EvacPlan
 
         public LegendShape()
         {
-            Layer = "Оформление";
+            Layer = LayerNames.Design;
             Width = 150f; Columns = 2; RowHeight = 6.5f; Title = "УСЛОВНЫЕ ОБОЗНАЧЕНИЯ:"; LineWidth = 0;
         }
 
@@ -247,7 +247,7 @@ namespace EvacPlan
     /// <summary>Группа объектов</summary>
     public class GroupShape : Shape
     {
-        public GroupShape() { Children = new List<Shape>(); Name = "Группа"; Layer = "Оформление"; }
+        public GroupShape() { Children = new List<Shape>(); Name = "Группа"; Layer = LayerNames.Design; }
 
         [Browsable(false)] public List<Shape> Children { get; set; }
         [Category("Группа"), DisplayName("Имя")] public string Name { get; set; }

@@ -420,7 +420,7 @@ namespace EvacPlan {
             add(st, "Двухмаршевая лестница", "stairs", delegate {
                 float L = canvas.M2P(3f), W = canvas.M2P(1.2f);
                 canvas.StartPaste(new List<Shape> {
-                    new GroupShape { Name = "Двухмаршевая лестница", Layer = "Лестницы", Children = new List<Shape> {
+                    new GroupShape { Name = "Двухмаршевая лестница", Layer = LayerNames.Stairs, Children = new List<Shape> {
                         new StairsShape { X = 0, Y = 0, Length = L, Width = W, Steps = 10 },
                         new StairsShape { X = 0, Y = W + 0.6f, Length = L, Width = W, Steps = 10, Angle = 180 }
                     }}

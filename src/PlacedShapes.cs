@@ -98,7 +98,7 @@ namespace EvacPlan
     /// <summary>Текст</summary>
     public class TextShape : Shape
     {
-        public TextShape() { Layer = "Оформление"; Text = "Текст"; Height = 3.5f; FontName = "Arial"; LineWidth = 0; }
+        public TextShape() { Layer = LayerNames.Design; Text = "Текст"; Height = 3.5f; FontName = "Arial"; LineWidth = 0; }
 
         [Category("Геометрия")] public float X { get; set; }
         [Category("Геометрия")] public float Y { get; set; }
@@ -185,7 +185,7 @@ namespace EvacPlan
     /// <summary>Знак безопасности.</summary>
     public class SignShape : Shape
     {
-        public SignShape() { Layer = "Знаки"; Code = "E01-01"; Size = 7; LineWidth = 0; }
+        public SignShape() { Layer = LayerNames.Signs; Code = "E01-01"; Size = 7; LineWidth = 0; }
         [TypeConverter(typeof(SignCodeConverter))]
         [Category("Знак"), DisplayName("Код знака")] public string Code { get; set; }
         [Category("Знак"), DisplayName("Наименование"), XmlIgnore]
@@ -243,7 +243,7 @@ namespace EvacPlan
         /// <summary>Габарит, локальный: X — вдоль стены, Y — поперёк.</summary>
         protected abstract RectangleF LocalRect();
 
-        protected OpeningBase() { Layer = "Проёмы"; WallThickness = 2.2f; }
+        protected OpeningBase() { Layer = LayerNames.Openings; WallThickness = 2.2f; }
 
         [Category("Геометрия"), DisplayName("X (центр)")] public float X { get; set; }
         [Category("Геометрия"), DisplayName("Y (центр)")] public float Y { get; set; }
@@ -399,7 +399,7 @@ namespace EvacPlan
     /// <summary>Лестничный марш: габарит с рисками ступеней и стрелкой подъёма.</summary>
     public class StairsShape : OpeningBase
     {
-        public StairsShape() { Layer = "Лестницы"; Length = 30; Width = 12; Steps = 12; ShowArrow = true; }
+        public StairsShape() { Layer = LayerNames.Stairs; Length = 30; Width = 12; Steps = 12; ShowArrow = true; }
 
         [Category("Геометрия"), DisplayName("Длина марша, мм")] public float Length { get; set; }
         [Category("Геометрия"), DisplayName("Ширина марша, мм")] public float Width { get; set; }
@@ -460,7 +460,7 @@ namespace EvacPlan
     /// <summary>Растровая подложка.</summary>
     public class ImageShape : Shape
     {
-        public ImageShape() { Layer = "Подложка"; Opacity = 50; LineWidth = 0; }
+        public ImageShape() { Layer = LayerNames.Underlay; Opacity = 50; LineWidth = 0; }
 
         [Browsable(false)] public byte[] Data { get; set; }
         [Category("Геометрия")] public float X { get; set; }

@@ -81,8 +81,8 @@ namespace EvacPlan
             sh.Add(new StairsShape { X=380,Y=172, Angle=90, Length=48, Width=14, Steps=14 });
 
             // 6) лифтовые холлы
-            sh.Add(new SignShape { Code="LIFT", X=204.5f,Y=102.5f, Size=9, Layer="Оформление" });
-            sh.Add(new SignShape { Code="LIFT", X=215.5f,Y=102.5f, Size=9, Layer="Оформление" });
+            sh.Add(new SignShape { Code="LIFT", X=204.5f,Y=102.5f, Size=9, Layer=LayerNames.Design });
+            sh.Add(new SignShape { Code="LIFT", X=215.5f,Y=102.5f, Size=9, Layer=LayerNames.Design });
 
             // 7) номера помещений (текстом — можно перемещать)
             int n=101;

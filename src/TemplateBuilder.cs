@@ -17,11 +17,11 @@ namespace EvacPlan
             return new TextShape { Text=text, X=x, Y=y, Height=h, Bold=bold, Align=al, Color=col??Color.Black };
         }
         static RectShape R(float x,float y,float w,float h,Color fill,Color line,float lw=0.3f)
-        { return new RectShape { X=x,Y=y,W=w,H=h, Filled=true, FillColor=fill, Color=line, LineWidth=lw, Layer="Оформление" }; }
+        { return new RectShape { X=x,Y=y,W=w,H=h, Filled=true, FillColor=fill, Color=line, LineWidth=lw, Layer=LayerNames.Design }; }
         static GroupShape Grp(string name, params Shape[] s)
         {
             var g = new GroupShape { Name=name };
-            foreach (var x in s) { if (x.Layer=="Построения") x.Layer="Оформление"; g.Children.Add(x); }
+            foreach (var x in s) { if (x.Layer==LayerNames.Draw) x.Layer=LayerNames.Design; g.Children.Add(x); }
             return g;
         }
 
@@ -29,7 +29,7 @@ namespace EvacPlan
         public static RectShape Frame(PlanDocument d)
         {
             return new RectShape { X=5,Y=5,W=d.PageWidth-10,H=d.PageHeight-10,
-                                   Color=Navy, LineWidth=1.4f, Layer="Оформление" };
+                                   Color=Navy, LineWidth=1.4f, Layer=LayerNames.Design };
         }
 
         /// <summary>Заголовок по центру (координаты — центр текста).</summary>
@@ -90,11 +90,11 @@ namespace EvacPlan
             {
                 float y=rowTop+r*rowH;
                 items.Add(new LineShape(new PointF(1,y),new PointF(width-1,y))
-                    { LineWidth=0.15f, Color=Color.Gray, Layer="Оформление" });
+                    { LineWidth=0.15f, Color=Color.Gray, Layer=LayerNames.Design });
                 items.Add(T(nums[r], 2,y+1.5f, 7, true));
                 items.Add(T(heads[r], 8,y+1.2f, 2.3f, true));
                 items.Add(new SignShape { Code=signs[r], X=37,Y=y+rowH/2, Size=Math.Min(8,rowH-3),
-                                          Layer="Оформление" });
+                                          Layer=LayerNames.Design });
                 items.Add(T(texts[r], 43,y+1.2f, 1.9f));
             }
             return Grp(name, items.ToArray());

@@ -94,16 +94,16 @@ namespace EvacPlan
             float ox = target.X + (target.Width - bb.Width * k) / 2f, oy = target.Y + (target.Height - bb.Height * k) / 2f;
             Func<PointF, PointF> map = p => new PointF(ox + (p.X - bb.X) * k, oy + (bb.Bottom - p.Y) * k);
 
-            var grp = new GroupShape { Name = Path.GetFileName(path), Layer = "Подложка" };
+            var grp = new GroupShape { Name = Path.GetFileName(path), Layer = LayerNames.Underlay };
             foreach (var p in prims)
             {
                 if (p.Pts != null)
                 {
                     if (p.Pts.Count == 2 && !p.Closed)
-                        grp.Children.Add(new LineShape(map(p.Pts[0]), map(p.Pts[1])) { Layer = "Подложка", LineWidth = 0.18f, Color = Color.DimGray });
+                        grp.Children.Add(new LineShape(map(p.Pts[0]), map(p.Pts[1])) { Layer = LayerNames.Underlay, LineWidth = 0.18f, Color = Color.DimGray });
                     else
                     {
-                        var ps = new PolylineShape { Closed = p.Closed, Layer = "Подложка", LineWidth = 0.18f, Color = Color.DimGray };
+                        var ps = new PolylineShape { Closed = p.Closed, Layer = LayerNames.Underlay, LineWidth = 0.18f, Color = Color.DimGray };
                         ps.Points.AddRange(p.Pts.Select(map));
                         grp.Children.Add(ps);
                     }
@@ -113,7 +113,7 @@ namespace EvacPlan
                     float h = Math.Max(0.5f, p.TextH * k / 0.7f); // та же компенсация, что в TextShape.Draw
                     var m = map(p.TextPos);
                     grp.Children.Add(new TextShape { Text = p.Text, Height = h, X = m.X, Y = m.Y - h * 0.9f,
-                        Rotation = -p.TextRot, Layer = "Подложка", Color = Color.DimGray });
+                        Rotation = -p.TextRot, Layer = LayerNames.Underlay, Color = Color.DimGray });
                 }
             }
             return grp;
