@@ -535,19 +535,19 @@ namespace EvacPlan
             {
                 if (ax)
                 {
-                    float y0 = b.Top, y1 = b.Bottom; bool young = false;
+                    float y0 = b.Top, y1 = b.Bottom; bool foundX = false;
                     foreach (RectangleF r in alignTargets)
                         foreach (float v in Xs(r))
-                            if (Math.Abs(v - bx[i]) < eps) { y0 = Math.Min(y0, r.Top); y1 = Math.Max(y1, r.Bottom); young = true; }
-                    if (young) alignLines.Add(new[] { new PointF(bx[i], y0), new PointF(bx[i], y1) });
+                            if (Math.Abs(v - bx[i]) < eps) { y0 = Math.Min(y0, r.Top); y1 = Math.Max(y1, r.Bottom); foundX = true; }
+                    if (foundX) alignLines.Add(new[] { new PointF(bx[i], y0), new PointF(bx[i], y1) });
                 }
                 if (ay)
                 {
-                    float x0 = b.Left, x1 = b.Right; bool xoung = false;
+                    float x0 = b.Left, x1 = b.Right; bool foundY = false;
                     foreach (RectangleF r in alignTargets)
                         foreach (float v in Ys(r))
-                            if (Math.Abs(v - by[i]) < eps) { x0 = Math.Min(x0, r.Left); x1 = Math.Max(x1, r.Right); xoung = true; }
-                    if (xoung) alignLines.Add(new[] { new PointF(x0, by[i]), new PointF(x1, by[i]) });
+                            if (Math.Abs(v - by[i]) < eps) { x0 = Math.Min(x0, r.Left); x1 = Math.Max(x1, r.Right); foundY = true; }
+                    if (foundY) alignLines.Add(new[] { new PointF(x0, by[i]), new PointF(x1, by[i]) });
                 }
             }
             if (ax) EqualGap(b, true, eps * 2, out _, true);
@@ -890,8 +890,8 @@ namespace EvacPlan
         private List<Shape> PlacePaste(PointF p)
         {
             var sh = PasteShapes.Select(delegate (Shape s) { return s.Clone(); }).ToList();
-            RectangleF r = RectangleF.Empty; bool first = false;
-            foreach (Shape x in sh) r = Geo.Union(r, x.GetBounds(), ref first);
+            RectangleF r = RectangleF.Empty; bool has = false;
+            foreach (Shape x in sh) r = Geo.Union(r, x.GetBounds(), ref has);
             PointF c = Geo.Center(r);
             foreach (Shape x in sh)
             {
@@ -970,8 +970,8 @@ namespace EvacPlan
                             if (!ax) delta.X = (float)Math.Round(delta.X / g) * g;
                             if (!ay) delta.Y = (float)Math.Round(delta.Y / g) * g;
                         }
-                        float inc = delta.X - appliedDelta.X, incY = delta.Y - appliedDelta.Y;
-                        if (inc != 0 || incY != 0) foreach (Shape s in Selection) s.Move(inc, incY);
+                        float incX = delta.X - appliedDelta.X, incY = delta.Y - appliedDelta.Y;
+                        if (incX != 0 || incY != 0) foreach (Shape s in Selection) s.Move(incX, incY);
                         appliedDelta = delta;
                         cur = raw;
                         Invalidate();
@@ -1224,25 +1224,25 @@ namespace EvacPlan
         private void DrawSelection(Graphics g)
         {
             if (Selection.Count == 0) return;
-            float s4 = 1f / Zoom;
-            using (Pen sel = new Pen(Color.FromArgb(0, 120, 215), 1.2f * s4) { DashPattern = new[] { 4f, 3f } })
+            float px = 1f / Zoom;
+            using (Pen sel = new Pen(Color.FromArgb(0, 120, 215), 1.2f * px) { DashPattern = new[] { 4f, 3f } })
             using (SolidBrush fill = new SolidBrush(Color.FromArgb(28, 0, 120, 215)))
             {
                 foreach (Shape s in Selection)
                 {
                     RectangleF b = s.GetBounds();
-                    b.Inflate(3 * s4, 3 * s4);
+                    b.Inflate(3 * px, 3 * px);
                     g.FillRectangle(fill, b);
                     g.DrawRectangle(sel, b.X, b.Y, b.Width, b.Height);
                 }
                 if (Selection.Count == 1)
                 {
                     using (SolidBrush gb = new SolidBrush(Color.FromArgb(0, 120, 215)))
-                    using (Pen gp = new Pen(Color.White, s4))
+                    using (Pen gp = new Pen(Color.White, px))
                         foreach (PointF p in Selection[0].Grips())
                         {
-                            g.FillRectangle(gb, p.X - 4 * s4, p.Y - 4 * s4, 8 * s4, 8 * s4);
-                            g.DrawRectangle(gp, p.X - 4 * s4, p.Y - 4 * s4, 8 * s4, 8 * s4);
+                            g.FillRectangle(gb, p.X - 4 * px, p.Y - 4 * px, 8 * px, 8 * px);
+                            g.DrawRectangle(gp, p.X - 4 * px, p.Y - 4 * px, 8 * px, 8 * px);
                         }
                 }
             }

@@ -262,8 +262,8 @@ namespace EvacPlan
         }
         public override RectangleF GetBounds()
         {
-            RectangleF r = RectangleF.Empty; bool first = false;
-            foreach (var s in Children) r = Geo.Union(r, s.GetBounds(), ref first);
+            RectangleF r = RectangleF.Empty; bool has = false;
+            foreach (var s in Children) r = Geo.Union(r, s.GetBounds(), ref has);
             return r;
         }
         public override float Distance(PointF p)

@@ -221,20 +221,20 @@ namespace EvacPlan {
             ribbon.AddFileButton("Файл", fileMenu);
 
             // вкладка «Главная»
-            FlowLayoutPanel pgHome = ribbon.AddPage("Главная");
-            ToolStrip gDoc = ribbon.AddGroup(pgHome, "Документ");
+            FlowLayoutPanel page = ribbon.AddPage("Главная");
+            ToolStrip gDoc = ribbon.AddGroup(page, "Документ");
             Ribbon.Btn(gDoc, "Создать", "new", (s, e) => NewDoc());
             Ribbon.Btn(gDoc, "Открыть", "open", (s, e) => OpenDialog());
             Ribbon.Btn(gDoc, "Купить", "buy", (s, e) => Demo.ShowBuy(this), "Демо-версия: сохранение и экспорт — в полной версии");
 
-            ToolStrip gEdit = ribbon.AddGroup(pgHome, "Правка");
+            ToolStrip gEdit = ribbon.AddGroup(page, "Правка");
             Ribbon.Btn(gEdit, "Отменить", "undo", (s, e) => canvas.Undo(), "Отменить (Ctrl+Z)");
             Ribbon.Btn(gEdit, "Вернуть", "redo", (s, e) => canvas.Redo(), "Вернуть (Ctrl+Y)");
             Ribbon.Btn(gEdit, "Копировать", "copy", (s, e) => canvas.CopySelection(), "Копировать (Ctrl+C)");
             Ribbon.Btn(gEdit, "Вставить", "paste", (s, e) => canvas.PasteClipboard(), "Вставить (Ctrl+V)");
             Ribbon.Btn(gEdit, "Удалить", "delete", (s, e) => canvas.DeleteSelection(), "Удалить (Del)");
 
-            ToolStrip gSel = ribbon.AddGroup(pgHome, "Выделение");
+            ToolStrip gSel = ribbon.AddGroup(page, "Выделение");
             toolButtons[ToolKind.Select] = Ribbon.Btn(gSel, "Выбор", "select",
                 (s, e) => canvas.SetTool(ToolKind.Select), "Выбор объектов (Esc)");
             Ribbon.Btn(gSel, "Выделить\nвсё", "selectall",
@@ -252,14 +252,14 @@ namespace EvacPlan {
                 canvas.SelectWhere(x => x.GetType() == t);
             });
 
-            ToolStrip gArr = ribbon.AddGroup(pgHome, "Упорядочить");
+            ToolStrip gArr = ribbon.AddGroup(page, "Упорядочить");
             Ribbon.Btn(gArr, "Повернуть", "rotate", (s, e) => canvas.RotateSelection(90), "Повернуть на 90° (R)");
             Ribbon.Btn(gArr, "Группа", "group", (s, e) => canvas.Group(), "Сгруппировать (Ctrl+G)");
             Ribbon.Btn(gArr, "Разгруп-\nпировать", "ungroup", (s, e) => canvas.Ungroup(), "Разгруппировать (Ctrl+Shift+G)");
             Ribbon.Btn(gArr, "Вперёд", "front", (s, e) => canvas.BringSelectionToFront());
             Ribbon.Btn(gArr, "Назад", "back", (s, e) => canvas.SendSelectionToBack());
 
-            ToolStrip gAl = ribbon.AddGroup(pgHome, "Выровнять");
+            ToolStrip gAl = ribbon.AddGroup(page, "Выровнять");
             ToolStripDropDownButton abtnH = Ribbon.Drop(gAl, "По гори-\nзонтали", "alignch",
                 "Выровнять выделенные объекты по горизонтали (один объект — по листу)");
             abtnH.DropDownItems.Add("По левому краю", Icons.Get("alignl", 20), (s, e) => canvas.AlignSelection(AlignMode.Left));
@@ -280,20 +280,20 @@ namespace EvacPlan {
                 "показываются линии выравнивания (F6). Alt — временно отключить");
 
             // вкладка «Редактор»
-            ToolStrip tgDraw = ribbon.AddGroup(pgHome = ribbon.AddPage("Редактор"), "Строительные элементы");
-            ToolBtn(tgDraw, "Стена", "wall", ToolKind.Wall);
-            ToolBtn(tgDraw, "Дверь", "door", ToolKind.Door);
-            ToolBtn(tgDraw, "Окно", "window", ToolKind.Window);
-            ToolBtn(tgDraw, "Лестница", "stairs", ToolKind.Stairs);
+            ToolStrip gBuild = ribbon.AddGroup(page = ribbon.AddPage("Редактор"), "Строительные элементы");
+            ToolBtn(gBuild, "Стена", "wall", ToolKind.Wall);
+            ToolBtn(gBuild, "Дверь", "door", ToolKind.Door);
+            ToolBtn(gBuild, "Окно", "window", ToolKind.Window);
+            ToolBtn(gBuild, "Лестница", "stairs", ToolKind.Stairs);
 
-            ToolStrip gEv = ribbon.AddGroup(pgHome, "Эвакуация");
+            ToolStrip gEv = ribbon.AddGroup(page, "Эвакуация");
             ToolBtn(gEv, "Основной\nпуть", "pathmain", ToolKind.PathMain);
             ToolBtn(gEv, "Запасной\nпуть", "pathres", ToolKind.PathReserve);
             Ribbon.Btn(gEv, "Вы здесь", "sign:YAH", (s, e) => StartSign("YAH"), "Знак «Вы находитесь здесь»");
             Ribbon.Btn(gEv, "Выход", "sign:E01-01", (s, e) => StartSign("E01-01"), "Знак «Выход здесь»");
             Ribbon.Btn(gEv, "Огнету-\nшитель", "sign:F04", (s, e) => StartSign("F04"), "Знак «Огнетушитель»");
 
-            ToolStrip gRec = ribbon.AddGroup(pgHome, "Рисование");
+            ToolStrip gRec = ribbon.AddGroup(page, "Рисование");
             ToolBtn(gRec, "Отрезок", "line", ToolKind.Line);
             ToolBtn(gRec, "Полилиния", "polyline", ToolKind.Polyline);
             ToolBtn(gRec, "Прямо-\nугольник", "rect", ToolKind.Rect);
@@ -301,7 +301,7 @@ namespace EvacPlan {
             ToolBtn(gRec, "Текст", "text", ToolKind.Text);
             ToolBtn(gRec, "Размер", "dim", ToolKind.Dimension);
 
-            ToolStrip gBack = ribbon.AddGroup(pgHome, "Подложка");
+            ToolStrip gBack = ribbon.AddGroup(page, "Подложка");
             Ribbon.Btn(gBack, "Растр", "image", (s, e) => InsertImage(),
                 "Вставить растровое изображение (скан плана БТИ) как подложку для обводки");
             Ribbon.Btn(gBack, "Импорт\nDXF", "dxfin", (s, e) => ImportDxf(),
@@ -310,7 +310,7 @@ namespace EvacPlan {
                 "Заблокировать / разблокировать растровые подложки");
 
             // вкладка «Оформление»
-            ToolStrip gTpl = ribbon.AddGroup(pgHome = ribbon.AddPage("Оформление"), "Блоки оформления");
+            ToolStrip gTpl = ribbon.AddGroup(page = ribbon.AddPage("Оформление"), "Блоки оформления");
             Ribbon.Btn(gTpl, "Полный\nкомплект", "kit", (s, e) => InsertFullKit(),
                 "Рамка, заголовок, телефоны, действия при пожаре и аварии, условные обозначения");
             Ribbon.Btn(gTpl, "Рамка", "frame", (s, e) => canvas.AddShapes(new[] { TemplateBuilder.Frame(canvas.Doc) }, true));
@@ -321,31 +321,31 @@ namespace EvacPlan {
             Ribbon.Btn(gTpl, "Действия\nпри аварии", "actions", (s, e) => canvas.StartPaste(new List<Shape> { TemplateBuilder.ActionsAccident() }));
             Ribbon.Btn(gTpl, "Условные\nобозначения", "legend", (s, e) => canvas.StartPaste(new List<Shape> { TemplateBuilder.Legend(150f) }),
                 "Легенда собирается автоматически из знаков на плане");
-            ToolStrip gUser = ribbon.AddGroup(pgHome, "Шаблоны пользователя");
+            ToolStrip gUser = ribbon.AddGroup(page, "Шаблоны пользователя");
             Ribbon.Btn(gUser, "Сохранить\nкак шаблон", "template", (s, e) => SaveUserTemplate());
 
             // вкладка «Вид»
-            ToolStrip gView = ribbon.AddGroup(pgHome = ribbon.AddPage("Вид"), "Позиция");
+            ToolStrip gView = ribbon.AddGroup(page = ribbon.AddPage("Вид"), "Позиция");
             Ribbon.Btn(gView, "Весь лист", "fit", (s, e) => canvas.FitAll(), "Показать весь лист (Home)");
             Ribbon.Btn(gView, "Увеличить", "zoomin", (s, e) => canvas.ZoomAt(1.25f, new PointF(canvas.Width / 2f, canvas.Height / 2f)));
             Ribbon.Btn(gView, "Уменьшить", "zoomout", (s, e) => canvas.ZoomAt(0.8f, new PointF(canvas.Width / 2f, canvas.Height / 2f)));
             Ribbon.Btn(gView, "К выделен-\nному", "zoomsel", (s, e) => canvas.ZoomSelection());
 
-            ToolStrip gVw2 = ribbon.AddGroup(pgHome, "Отображение");
-            btnMono = Ribbon.Btn(gVw2, "Ч/Б\nчертёж", "bw", (s, e) => { canvas.Mono = btnMono.Checked; canvas.Invalidate(); });
+            ToolStrip gDisplay = ribbon.AddGroup(page, "Отображение");
+            btnMono = Ribbon.Btn(gDisplay, "Ч/Б\nчертёж", "bw", (s, e) => { canvas.Mono = btnMono.Checked; canvas.Invalidate(); });
             btnMono.CheckOnClick = true;
-            btnDark = Ribbon.Btn(gVw2, "Чёрный\nфон", "dark", (s, e) => { canvas.DarkBg = btnDark.Checked; canvas.Invalidate(); });
+            btnDark = Ribbon.Btn(gDisplay, "Чёрный\nфон", "dark", (s, e) => { canvas.DarkBg = btnDark.Checked; canvas.Invalidate(); });
             btnDark.CheckOnClick = true;
-            Ribbon.Btn(gVw2, "Сетка", "grid", (s, e) => { canvas.ShowGrid = !canvas.ShowGrid; SyncToggles(); canvas.Invalidate(); });
-            Ribbon.Btn(gVw2, "Слои", "layers", (s, e) => {
+            Ribbon.Btn(gDisplay, "Сетка", "grid", (s, e) => { canvas.ShowGrid = !canvas.ShowGrid; SyncToggles(); canvas.Invalidate(); });
+            Ribbon.Btn(gDisplay, "Слои", "layers", (s, e) => {
                 if (Dialogs.EditLayers(canvas.Doc)) { canvas.Selection.Clear(); canvas.Modified = true; canvas.Invalidate(); OnSelection(); }
             });
-            ToolStrip gMeas = ribbon.AddGroup(pgHome, "Измерение");
+            ToolStrip gMeas = ribbon.AddGroup(page, "Измерение");
             ToolBtn(gMeas, "Расстояние", "measure", ToolKind.MeasureDist);
             ToolBtn(gMeas, "Площадь", "area", ToolKind.MeasureArea);
 
             // вкладка «Вывод»
-            ToolStrip gOut = ribbon.AddGroup(pgHome = ribbon.AddPage("Вывод"), "Полная версия");
+            ToolStrip gOut = ribbon.AddGroup(page = ribbon.AddPage("Вывод"), "Полная версия");
             Ribbon.Btn(gOut, "Купить", "buy", (s, e) => Demo.OpenBuyPage(), "Купить полную версию на britelor.ru");
             Ribbon.Btn(gOut, "Что даёт\nлицензия", "help", (s, e) => Demo.ShowBuy(this));
         }

@@ -104,27 +104,27 @@ namespace EvacPlan
         /// таблица 88×64 мм с разделителями и пиктограммами.</summary>
         public static GroupShape ActionsFire()
         {
-            string title = "Действия при пожаре";
-            string blockT = "ДЕЙСТВИЯ ПРИ ПОЖАРЕ";
+            string name = "Действия при пожаре";
+            string title = "ДЕЙСТВИЯ ПРИ ПОЖАРЕ";
             var nums  = new[] { "1","2","3" };
             var heads = new[] { "Сообщить по\nтелефону:\n01 или 112", "Эвакуировать\nлюдей", "По возможности\nпринять меры\nпо тушению" };
             var texts = new[] { "– адрес объекта;\n– место возникновения\n  пожара;\n– свою фамилию.",
                                 "– предупредить людей;\n– использовать ближайшие\n  эвакуационные выходы\n  согласно плану.",
                                 "– использовать первичные\n  средства пожаротушения;\n– обесточить помещение." };
-            return ActionsBlock(title, blockT, nums, heads, texts, new[] { "F05", "E01-01", "F04" });
+            return ActionsBlock(name, title, nums, heads, texts, new[] { "F05", "E01-01", "F04" });
         }
 
         /// <summary>Блок «Действия при аварии».</summary>
         public static GroupShape ActionsAccident()
         {
-            string title = "Действия при аварии";
-            string blockT = "ДЕЙСТВИЯ ПРИ АВАРИИ";
+            string name = "Действия при аварии";
+            string title = "ДЕЙСТВИЯ ПРИ АВАРИИ";
             var nums  = new[] { "1","2","3" };
             var heads = new[] { "Сообщить по\nтелефону:\n01 или 112", "Локализовать\nаварию", "Эвакуировать\nлюдей" };
             var texts = new[] { "– что случилось;\n– адрес и место аварии;\n– свою фамилию.",
                                 "– отключить электро-\n  и газоснабжение;\n– обозначить место\n  аварии.",
                                 "– указать путь к\n  ближайшему выходу;\n– помочь пострадавшим." };
-            return ActionsBlock(title, blockT, nums, heads, texts, new[] { "F05", "W09", "E01-02" });
+            return ActionsBlock(name, title, nums, heads, texts, new[] { "F05", "W09", "E01-02" });
         }
 
         /// <summary>Таблица условных обозначений заданной ширины.</summary>
