@@ -451,8 +451,7 @@ namespace EvacPlan
                     {
                         best = d; found = true; proj = q; thick = ws.Thickness;
                         ang = Geo.Angle(pl[i - 1], pl[i]);
-                        PointF v = pl[i];
-                        float cross = (v.X - pl[i - 1].X) * (p.Y - pl[i - 1].Y) - (pl[i].Y - pl[i - 1].Y) * (p.X - pl[i - 1].X);
+                        float cross = (pl[i].X - pl[i - 1].X) * (p.Y - pl[i - 1].Y) - (pl[i].Y - pl[i - 1].Y) * (p.X - pl[i - 1].X);
                         side = cross > 0;
                     }
                 }
@@ -466,7 +465,7 @@ namespace EvacPlan
             return found;
         }
 
-        private Shape MakeOpening(PointF p)
+        private OpeningBase MakeOpening(PointF p)
         {
             PointF proj; float ang, thick; bool side;
             bool onWall = FindWall(p, out proj, out ang, out thick, out side);
@@ -474,7 +473,7 @@ namespace EvacPlan
             if (tool == ToolKind.Door)
                 return new DoorShape
                 {
-                    X = proj.X, Y = proj.Y, Angle = ang + (onWall ? 0 : 0),
+                    X = proj.X, Y = proj.Y, Angle = ang,
                     Width = M2P(DoorWidthM), WallThickness = thick + 0.3f, Double = DoorDouble, Flip = onWall ? side : false
                 };
             return new WindowShape { X = proj.X, Y = proj.Y, Angle = ang, Length = M2P(WindowLenM), WallThickness = thick + 0.3f };
@@ -800,8 +799,6 @@ namespace EvacPlan
         }
 
         // ===== Мышь =====
-        protected override void OnMouseEnter(EventArgs e) { base.OnMouseEnter(e); }
-
         protected override void OnMouseWheel(MouseEventArgs e)
         {
             ZoomAt(e.Delta > 0 ? 1.2f : 1f / 1.2f, e.Location);
@@ -858,8 +855,8 @@ namespace EvacPlan
                 case ToolKind.Door:
                 case ToolKind.Window:
                     {
-                        Shape sh = MakeOpening(raw);
-                        if (placeAngle != 0) sh.RotateAround(new PointF(((OpeningBase)sh).X, ((OpeningBase)sh).Y), placeAngle);
+                        OpeningBase sh = MakeOpening(raw);
+                        if (placeAngle != 0) sh.RotateAround(new PointF(sh.X, sh.Y), placeAngle);
                         AddShapes(new[] { sh }, false);
                         break;
                     }
@@ -1271,8 +1268,8 @@ namespace EvacPlan
                 case ToolKind.Door:
                 case ToolKind.Window:
                     {
-                        Shape sh = MakeOpening(cur);
-                        if (placeAngle != 0) sh.RotateAround(new PointF(((OpeningBase)sh).X, ((OpeningBase)sh).Y), placeAngle);
+                        OpeningBase sh = MakeOpening(cur);
+                        if (placeAngle != 0) sh.RotateAround(new PointF(sh.X, sh.Y), placeAngle);
                         sh.Color = Color.FromArgb(0, 120, 215);
                         sh.Draw(g, ctx);
                         break;

@@ -823,7 +823,7 @@ namespace EvacPlan {
             if (cols * rows > 1) {
                 PaperSize A4 = pp.PrinterSettings.PaperSizes.Cast<PaperSize>().FirstOrDefault(s => s.Kind == PaperKind.A4);
                 if (A4 != null) pp.DefaultPageSettings.PaperSize = A4;
-                float ratio = (canvas.Doc.PageWidth * rows) / (float)(canvas.Doc.PageHeight * cols);
+                float ratio = (canvas.Doc.PageWidth * rows) / (canvas.Doc.PageHeight * cols);
                 pp.DefaultPageSettings.Landscape = ratio > 1;
             } else {
                 PaperKind want = canvas.Doc.PageWidth > 400 || canvas.Doc.PageHeight > 400 ? PaperKind.A3 : PaperKind.A4;

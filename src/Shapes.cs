@@ -232,7 +232,7 @@ namespace EvacPlan
     /// <summary>Путь эвакуации: линия со стрелкой (как в примерах плана).</summary>
     public class PathShape : PolyBase
     {
-        public PathShape() { Layer = LayerNames.Paths; Color = System.Drawing.Color.FromArgb(0, 150, 64); LineWidth = 0.6f; ArrowSize = 2.6f; }
+        public PathShape() { Layer = LayerNames.Paths; Color = Color.FromArgb(0, 150, 64); LineWidth = 0.6f; ArrowSize = 2.6f; }
         [Category("Оформление"), DisplayName("Запасной путь (пунктир)")] public bool Reserve { get; set; }
         [Category("Оформление"), DisplayName("Размер стрелки, мм")] public float ArrowSize { get; set; }
 
